@@ -261,7 +261,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
             {
                 // no sheet name given, make one up from the file name
                 sSheetName = fileKey;
-                int pos = sSheetName.LastIndexOf ( '\\' );
+                int pos = sSheetName.LastIndexOfAny ( new char[] { '\\', '/' } );
                 if ( pos >= 0 ) sSheetName = sSheetName.Substring ( pos+1 );
                 pos = sSheetName.LastIndexOf ( '.' );
                 sSheetName = sSheetName.Remove( pos );
