@@ -135,8 +135,16 @@ namespace FlexCel.XlsAdapter
             ICell cell = Cell ( ActiveSheet, row, col, false );
             if ( cell == null ) return null;
             XF = cell.CellStyle.Index;
-            if ( cell.CellType == CellType.Formula ) return new TFormula ( Value ( cell, cell.CachedFormulaResultType ) );
+            if ( cell.CellType == CellType.Formula ) return new TFormula ( Uncalculated ( cell ) ? null : Value ( cell, cell.CachedFormulaResultType ) );
             return Value ( cell, cell.CellType );
+        }
+
+        /// <summary>
+        /// True for an .xlsx formula saved without a calculated result: its Result is null.
+        /// </summary>
+        private static bool Uncalculated ( ICell cell )
+        {
+            return cell is XSSFCell xssf && String.IsNullOrEmpty ( xssf.GetRawValue () ) && cell.CachedFormulaResultType != CellType.String;
         }
 
         private static object Value ( ICell cell, CellType type )

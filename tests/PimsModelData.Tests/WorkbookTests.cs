@@ -29,7 +29,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.Tests
 
         /// <summary>
         /// A book written by NPOI directly: a number, text, a bool, an empty cell, then formulas
-        /// with cached results: a number, #DIV/0!, a stale #N/A and text.
+        /// with cached results: a number, #DIV/0!, a stale #N/A and text, then one never calculated.
         /// </summary>
         private string FormulaBook ( string name )
         {
@@ -38,7 +38,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.Tests
             row.CreateCell ( 0 ).SetCellValue ( 3.0 );
             row.CreateCell ( 1 ).SetCellValue ( "x" );
             row.CreateCell ( 2 ).SetCellValue ( true );
-            string[] formulas = { "A1*2", "A1/0", "A1+1", "\"a\"&\"b\"" };
+            string[] formulas = { "A1*2", "A1/0", "A1+1", "\"a\"&\"b\"", "A1*3" };
             for ( int i = 0; i < formulas.Length; i++ ) row.CreateCell ( 4 + i ).SetCellFormula ( formulas[i] );
             row.GetCell ( 4 ).SetCellValue ( 6.0 );
             row.GetCell ( 5 ).SetCellErrorValue ( FormulaError.DIV0.Code );
@@ -141,7 +141,8 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData.Tests
         {
             IAspenSheet sheet = new CommonWorkbook ().getWorkbook ( FormulaBook ( "read.xls" ) ).getAspenSheet ( "" );
             Assert.Equal ( new object[] { 3.0, "x", true, null, 6.0, "Div0", 4.0, "ab" }, Enumerable.Range ( 0, 8 ).Select ( col => sheet.CellValue ( 0, col ) ) );
-            Assert.Equal ( ( "Model", 1, 8 ), ( sheet.Name (), sheet.RowCount (), sheet.ColumnCount () ) );
+            Assert.Equal ( ( "Model", 1, 9 ), ( sheet.Name (), sheet.RowCount (), sheet.ColumnCount () ) );
+            Assert.Null ( new CommonWorkbook ().getWorkbook ( FormulaBook ( "uncalculated.xlsx" ) ).getAspenSheet ( "" ).CellValue ( 0, 8 ) );
         }
 
         [Fact]

@@ -410,7 +410,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
                 formula = valY as FlexCel.Core.TFormula;
                 if ( formula != null ) 
                 {
-                    string res = formula.Result.ToString();
+                    string res = formula.Result?.ToString();
                     if ( res != null && String.Compare ( res, "ErrNA", true ) == 0 ) 
                     {
                         // recalc
