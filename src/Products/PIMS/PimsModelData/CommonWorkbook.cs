@@ -247,7 +247,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
 
 
         /// <summary>
-        /// Get acitve worksheet
+        /// Get active worksheet
         /// </summary>
         /// <returns></returns>
         public IAspenSheet getActiveSheet ()
@@ -402,12 +402,12 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
         /// <returns>Value object.</returns>
         public object CellValue ( int i, int j )
         {
-            object valY = xls.GetCellValue ( i+1, j+1 ); // 1 based for FlexCel
+            object val = xls.GetCellValue ( i+1, j+1 ); // 1 based for FlexCel
             FlexCel.Core.TFormula formula = null;
 
-            if ( valY != null ) 
+            if ( val != null ) 
             {
-                formula = valY as FlexCel.Core.TFormula;
+                formula = val as FlexCel.Core.TFormula;
                 if ( formula != null ) 
                 {
                     string res = formula.Result?.ToString();
@@ -428,7 +428,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
                     return formula.Result; // return result
                 } 
             }
-            return valY; // return value for all other data types.
+            return val; // return value for all other data types.
         }
 
 

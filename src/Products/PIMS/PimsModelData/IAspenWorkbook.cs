@@ -1,7 +1,7 @@
 namespace Belnelia.SupplyChain.PIMS.PimsModelData
 {
 	/// <summary>
-	/// The minimum set of function for a SheetController implemenation.
+	/// The minimum set of function for a SheetController implementation.
 	/// </summary>
 	public interface IAspenSheet
 	{
@@ -10,7 +10,7 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
 		int ColumnCount ();
 		object CellValue ( int row, int col );
 		void SetCellValue ( int row, int col, object value );
-		void SetCellValue( int ror, int col, object value, int Alignment );
+		void SetCellValue( int row, int col, object value, int Alignment );
 		void SetFormattedCellValue( int row, int col, object value, string FormatStr );
 		void SetColumnAutoResize ( bool IgnoreStrings, double adjustment );
         CommonWorkbook.CellType getValueType ( int row, int col );
