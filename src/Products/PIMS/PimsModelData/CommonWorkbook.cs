@@ -123,11 +123,9 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
                 xls.Open ( strFullFileName );
 
                 // set sheetnames and indices
-                string sheetName;
                 for ( int i = 1; i <= xls.SheetCount; i++ ) 
                 {
-                    sheetName = xls.GetSheetName ( i );
-                    sheetNames.Add ( sheetName.ToUpper (), i );
+                    sheetNames.Add ( xls.GetSheetName ( i ).ToUpper (), i );
                 }
             }
 
@@ -155,8 +153,6 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
             string sheetName = Path.GetFileNameWithoutExtension ( strFullFileName );
             xls.SheetName = sheetName;
             sheetNames.Add ( sheetName.ToUpper (), 1 );
-
-            return;
         }
 
 
@@ -403,11 +399,10 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
         public object CellValue ( int i, int j )
         {
             object val = xls.GetCellValue ( i+1, j+1 ); // 1 based for FlexCel
-            FlexCel.Core.TFormula formula = null;
 
             if ( val != null ) 
             {
-                formula = val as FlexCel.Core.TFormula;
+                FlexCel.Core.TFormula formula = val as FlexCel.Core.TFormula;
                 if ( formula != null ) 
                 {
                     string res = formula.Result?.ToString();
@@ -460,10 +455,9 @@ namespace Belnelia.SupplyChain.PIMS.PimsModelData
 		{
 			int IRow	= ZeroBasedRow + 1;
 			int ICol	= ZeroBasedCol + 1;
-			FlexCel.Core.THFlxAlignment HAlignment	= FlexCel.Core.THFlxAlignment.left;
 			FlexCel.Core.TFlxFormat def = xls.GetCellVisibleFormatDef ( IRow, ICol );
 
-			def.HAlignment		= HAlignment;
+			def.HAlignment		= FlexCel.Core.THFlxAlignment.left;
 			xls.SetCellFormat ( IRow, ICol, xls.AddFormat(def) );
 			xls.SetCellValue ( IRow, ICol, value );
 		}
